@@ -123,6 +123,8 @@ namespace BELNONEX
             gridHost.Dock=DockStyle.Fill;gridHost.Margin=new Padding(0,7,0,4);gridHost.AutoScroll=true;gridHost.BackColor=bg;gridHost.Resize+=(s,e)=>LayoutPads();root.Controls.Add(gridHost,0,2);
             var bottom=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};
             status.Dock=DockStyle.Fill;status.Font=new Font("Segoe UI",9.5f);status.ForeColor=Look.Muted;status.TextAlign=ContentAlignment.MiddleLeft;status.AutoEllipsis=true;bottom.Controls.Add(status);
+            search.Dock=DockStyle.Left;search.Width=220;search.TextChanged+=(s,e)=>BuildGrid();tip.SetToolTip(search,"Поиск по названию");bottom.Controls.Add(search);
+            clock.Dock=DockStyle.Right;clock.Width=150;clock.Font=new Font("Segoe UI",8.5f);clock.TextAlign=ContentAlignment.MiddleRight;bottom.Controls.Add(clock);
             updateNotice=Btn("Обновления",185,Look.Surface,()=>CheckUpdates(true));updateNotice.Dock=DockStyle.Right;updateNotice.Width=185;updateNotice.Font=new Font("Segoe UI",9f);bottom.Controls.Add(updateNotice);
             var theme=new Toggle{Text="Тёмная тема",AccessibleName="Тёмная тема",Checked=Model.DarkTheme,Dock=DockStyle.Left,Width=160};themeSwitch=theme;theme.CheckedChanged+=(s,e)=>{Model.DarkTheme=theme.Checked;Look.SetTheme(Model.DarkTheme);bg=Look.Background;panel=Look.Surface;Look.Apply(this);Mark();};
             bottom.Controls.Add(theme);
@@ -173,7 +175,7 @@ namespace BELNONEX
                 int index=i;
                 var p=new Pad{TimerFontSize=Model.TimerFontSize,TitleFontSize=Model.TitleFontSize,Cue=cue,Number=i+1,Hotkey=cue==null?"":cue.Key,Missing=cue!=null&&!File.Exists(Store.Resolve(cue)),AccessibleName=cue==null?"Пустая кнопка "+(i+1):cue.Title};
                 p.MouseDown+=(s,e)=>{selectedPad=index;p.Focus();};
-                p.MouseClick+=(s,e)=>{if(e.Button!=MouseButtons.Left)return;if((ModifierKeys&Keys.Control)!=0)EditCue(index);else Trigger(index);};
+                p.MouseClick+=(s,e)=>{if(e.Button!=MouseButtons.Left)return;if((ModifierKeys&Keys.Control)!=0)EditCue(index);else if(p.Corner(e.Location)<0)PauseCue(index);else if(p.Corner(e.Location)>0)ToggleLoop(index);else Trigger(index);};
                 p.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return){Trigger(index);e.Handled=true;}};p.ContextMenuStrip=PadMenu(index);
                 p.AllowDrop=true;p.DragEnter+=(s,e)=>{if(!live.Checked&&e.Data.GetDataPresent(DataFormats.FileDrop))e.Effect=DragDropEffects.Copy;};
                 p.DragDrop+=(s,e)=>ImportFiles((string[])e.Data.GetData(DataFormats.FileDrop),index);
@@ -326,7 +328,7 @@ namespace BELNONEX
         void FontSettings()
         {
             using(var d=new EditorDialog("Размер шрифтов")){
-            var time=d.Number("Время на паде",Model.TimerFontSize,8,36,0),title=d.Number("Название трека",Model.TitleFontSize,8,36,0);
+            NumericUpDown time=d.Number("Время на паде",Model.TimerFontSize,8,36,0),title=d.Number("Название трека",Model.TitleFontSize,8,36,0);
             if(d.ShowDialog(this)!=DialogResult.OK)return;
             Model.TimerFontSize=(int)time.Value;Model.TitleFontSize=(int)title.Value;Mark();BuildGrid();}
         }
@@ -350,8 +352,8 @@ namespace BELNONEX
         void PlaybackSettings()
         {
             using(var d=new EditorDialog("Параметры воспроизведения")){
-            var volume=d.Number("Общая громкость, %",master.Value,0,100,0),fadeSeconds=d.Number("Затухание, сек",fade.Value,.1M,60,1);
-            var alt=d.Check("Чередовать звуки",alternate.Checked),start=d.Check("Плавный вход",fadeIn.Checked),end=d.Check("Плавный выход",fadeOut.Checked);
+            NumericUpDown volume=d.Number("Общая громкость, %",master.Value,0,100,0),fadeSeconds=d.Number("Затухание, сек",fade.Value,.1M,60,1);
+            CheckBox alt=d.Check("Чередовать звуки",alternate.Checked),start=d.Check("Плавный вход",fadeIn.Checked),end=d.Check("Плавный выход",fadeOut.Checked);
             d.Note("При чередовании новый трек останавливает предыдущий. Пауза и повтор на паде управляют только этим треком.");
             if(d.ShowDialog(this)!=DialogResult.OK)return;master.Value=(int)volume.Value;fade.Value=fadeSeconds.Value;alternate.Checked=alt.Checked;fadeIn.Checked=start.Checked;fadeOut.Checked=end.Checked;}
         }
@@ -755,11 +757,7 @@ namespace BELNONEX
                         // LoadInitial.
                         await UpdateInstaller.PrepareWorker(stage,release,new[]{"--resume-update","--data-root",Path.GetFullPath(Store.Root),"--project",projectPath});
                         // Setting installingUpdate skips the exit question in FormClosing.
-                        File.WriteAllText(Path.Combine(stage,"go"),"install");installing=false;installingUpdate=true;dialog.Close();Close();
-                        // If the form is still alive, closing was cancelled, for example because
-                        // saving failed. The go file is then withdrawn and the failure is
-                        // reported.
-                        if(!IsDisposed){installingUpdate=false;File.Delete(Path.Combine(stage,"go"));throw new IOException("Закрытие отменено; программа осталась открытой.");}
+                        File.WriteAllText(Path.Combine(stage,"go"),"install");installing=false;installingUpdate=true;dialog.Close();
                     }
                 }
                 catch(OperationCanceledException){if(!dialog.IsDisposed)status.Text="Скачивание отменено.";}
@@ -774,7 +772,10 @@ namespace BELNONEX
             };
             // Leftover staged files are removed when the dialog ends, unless the form has already
             // closed for the install.
-            try{dialog.ShowDialog(this);}finally{updating=false;if(stage!=null&&!IsDisposed)UpdateInstaller.CleanupStage(stage);}
+            // The program closes once the dialog has ended: under Mono a close from inside the
+            // dialog's loop never ends Application.Run. If the form is still alive, closing was
+            // cancelled, for example because saving failed, and the go file is withdrawn.
+            try{dialog.ShowDialog(this);}finally{updating=false;if(installingUpdate){Close();if(!IsDisposed){installingUpdate=false;File.Delete(Path.Combine(stage,"go"));SetStatus("Закрытие отменено; программа осталась открытой.");}}if(stage!=null&&!IsDisposed)UpdateInstaller.CleanupStage(stage);}
             }
             finally{if(dialog!=null)dialog.Dispose();}
         }

@@ -27,6 +27,11 @@ namespace BELNONEX
         /// flicker.
         /// </summary>
         public Pad() { SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true); Cursor = Cursors.Hand; TabStop = true; AccessibleRole = AccessibleRole.PushButton; }
+        /// <summary>
+        /// -1 for the pause corner at the bottom left, 1 for the repeat corner at the bottom right,
+        /// 0 elsewhere or on an empty pad.
+        /// </summary>
+        public int Corner(Point p) { return Cue == null || p.Y < Height - 38 ? 0 : p.X < 52 ? -1 : p.X > Width - 56 ? 1 : 0; }
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { hover = false; Invalidate(); base.OnMouseLeave(e); }
         protected override void OnPaint(PaintEventArgs e)
@@ -62,6 +67,8 @@ namespace BELNONEX
                 Look.Text(g, timer, timerFont, new Rectangle(8, 3, Width - 16, topHeight), Playing && !Paused && Blink ? Color.White : txt, TextFormatFlags.HorizontalCenter);
             string state = Missing ? "Нет файла" : Paused ? "Пауза" : "";
             using (Font f = new Font("Segoe UI", 9)) Look.Text(g, state, f, new Rectangle(50, Height - 31, Math.Max(1, Width - 100), 19), Missing ? Color.IndianRed : txt, TextFormatFlags.EndEllipsis);
+            // The bottom corners pause this track (▶ / Ⅱ) and switch its repeat (∞, marked when on).
+            using (Font f = new Font("Segoe UI", 12, FontStyle.Bold)) { Look.Text(g, Playing && !Paused ? "Ⅱ" : "▶", f, new Rectangle(6, Height - 36, 44, 28), txt, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); Look.Text(g, "∞", f, new Rectangle(Width - 54, Height - 36, 44, 28), Cue.Loop ? Look.Accent : Look.Mix(txt, fill, .45f), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); }
             // Progress is clamped to 0..1 so the bar never overruns the tile.
             if (Playing) { using (SolidBrush b = new SolidBrush(Color.FromArgb(64, 126, 92))) g.FillRectangle(b, 14, Height - 10, (int)((Width - 32) * Math.Max(0, Math.Min(1, Progress))), 3); }
         }

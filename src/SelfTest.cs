@@ -375,6 +375,7 @@ namespace BELNONEX
             // LoopTests reports through the same Test and Assert, so its results land in this
             // report.
             LoopTests.Run(root, wav, fixtures, Test, Assert);
+            UpdateTests.Run(root, Test, Assert);
 
             // Only Test adds lines before this point, so the count minus failures equals the
             // passes.
