@@ -376,6 +376,7 @@ namespace BELNONEX
             // report.
             LoopTests.Run(root, wav, fixtures, Test, Assert);
             UpdateTests.Run(root, Test, Assert);
+            MainFormTests.Run(root, wav, fixtures, Test, Assert);
 
             // Only Test adds lines before this point, so the count minus failures equals the
             // passes.
