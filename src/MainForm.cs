@@ -623,7 +623,7 @@ namespace BELNONEX
                 {
                     var ext=Path.GetExtension(file).ToLowerInvariant();
                     // Only program files are copied from the program folder, chosen by extension.
-                    if(ext==".exe"||ext==".dll"||ext==".config"||ext==".txt")File.Copy(file,Path.Combine(root,Path.GetFileName(file)),true);
+                    if(ext==".exe"||ext==".dll"||ext==".config"||ext==".txt"||ext==".so")File.Copy(file,Path.Combine(root,Path.GetFileName(file)),true);
                 }
                 string dataDir=Path.Combine(root,"Данные");Directory.CreateDirectory(dataDir);
                 var copy=Store.Decode(Store.Encode(Model));

@@ -27,8 +27,9 @@ typedef struct wavehdr {          /* WAVEHDR, natural alignment (48 bytes on x64
 } WAVEHDR;
 typedef void (*waveoutproc)(void *hwo, uint32_t msg, uintptr_t inst, WAVEHDR *hdr, uintptr_t p2);
 
-typedef struct {
-    pthread_mutex_t mu; pthread_cond_t cv; pthread_t th;
+typedef struct device {
+    struct device *next;          /* in the list of open devices */
+    pthread_mutex_t mu; pthread_cond_t cv;
     int quit, paused, fd;
     double rate, credit;          /* bytes per second; bytes the clock has owed since last drain */
     unsigned char *buf; size_t fill, cap, alloc;
@@ -37,8 +38,20 @@ typedef struct {
     waveoutproc cb; uintptr_t inst;
 } device;
 
+/* Open devices. Every call holds this lock while it uses a device, so a stale or closed
+   handle is refused (MMSYSERR_INVALHANDLE) instead of touched; the drain thread frees its
+   own device once waveOutClose has taken it off the list. */
+static pthread_mutex_t registry = PTHREAD_MUTEX_INITIALIZER;
+static device *devices;
 static uint32_t volume = 0xFFFFFFFFu;
-static pthread_mutex_t volume_mu = PTHREAD_MUTEX_INITIALIZER;
+
+static device *lookup(void *hwo) {     /* locks the registry; the caller unlocks it */
+    pthread_mutex_lock(&registry);
+    device *d = devices;
+    while (d && d != hwo) d = d->next;
+    return d;
+}
+static uint32_t unlock_registry(uint32_t result) { pthread_mutex_unlock(&registry); return result; }
 
 static double now(void) {
     struct timespec ts; clock_gettime(CLOCK_MONOTONIC, &ts);
@@ -46,10 +59,6 @@ static double now(void) {
 }
 static int is_our_device(uintptr_t id) { return id == 0 || (uint32_t)id == 0xFFFFFFFFu; }
 
-/* Give every header in list back to a CALLBACK_FUNCTION client (call without the lock). */
-static void notify(device *d, WAVEHDR *list) {
-    while (list) { WAVEHDR *next = list->lpNext; list->lpNext = NULL; d->cb(d, WOM_DONE, d->inst, list, 0); list = next; }
-}
 /* Move queued headers into the device buffer while it has room; returns those taken (for callbacks). */
 static WAVEHDR *take(device *d) {
     WAVEHDR *done = NULL, **end = &done;
@@ -87,12 +96,21 @@ static void *drain(void *arg) {
         }
         last = t;
         WAVEHDR *done = take(d);
-        if (done) { pthread_mutex_unlock(&d->mu); notify(d, done); pthread_mutex_lock(&d->mu); continue; }
+        if (done) {                        /* WOM_DONE to a CALLBACK_FUNCTION client, without the lock */
+            while (done && !d->quit) {
+                WAVEHDR *h = done; done = h->lpNext; h->lpNext = NULL;
+                pthread_mutex_unlock(&d->mu); d->cb(d, WOM_DONE, d->inst, h, 0); pthread_mutex_lock(&d->mu);
+            }
+            continue;
+        }
         struct timespec ts; clock_gettime(CLOCK_MONOTONIC, &ts);
         ts.tv_nsec += 5000000; if (ts.tv_nsec >= 1000000000) { ts.tv_sec++; ts.tv_nsec -= 1000000000; }
         pthread_cond_timedwait(&d->cv, &d->mu, &ts);
     }
     pthread_mutex_unlock(&d->mu);
+    if (d->fd >= 0) close(d->fd);
+    pthread_mutex_destroy(&d->mu); pthread_cond_destroy(&d->cv);
+    free(d->buf); free(d);
     return NULL;
 }
 
@@ -101,17 +119,17 @@ uint32_t waveOutGetNumDevs(void) { return 1; }
 uint32_t waveOutGetDevCaps(uintptr_t id, void *caps, uint32_t size) {
     static const char name[] = "DjRUS Virtual Output";
     if (!is_our_device(id)) return BADDEVICEID;
-    if (!caps || size < 8) return INVALPARAM;
     /* WAVEOUTCAPS[2]{A,W}: wMid, wPid, vDriverVersion, szPname[32], dwFormats, wChannels,
-       wReserved1, dwSupport (+3 GUIDs). The A/W variant is known from the size asked for. */
+       wReserved1, dwSupport (+3 GUIDs). NAudio's struct is CharSet.Auto, which Mono on Linux
+       marshals as 8-bit (size 100); the A/W variant is told by the size asked for. */
     int wide = size == 84 || size >= 132;
     size_t np = 8 + (wide ? 64 : 32);
+    if (!caps || size < np) return INVALPARAM;
     unsigned char *p = caps;
     memset(p, 0, size);
     p[0] = 1;                                   /* wMid = MM_MICROSOFT */
     p[4] = 1;                                   /* vDriverVersion 1.0 */
-    for (size_t i = 0; i < sizeof name && 8 + (i + 1) * (wide ? 2 : 1) <= size; i++)
-        p[8 + i * (wide ? 2 : 1)] = (unsigned char)name[i];
+    for (size_t i = 0; i < sizeof name; i++) p[8 + i * (wide ? 2 : 1)] = (unsigned char)name[i];
     if (size >= np + 12) {
         uint32_t formats = 0xFFFFF, support = 0x4 | 0x8;  /* all WAVE_FORMAT_*; VOLUME | LRVOLUME */
         memcpy(p + np, &formats, 4); p[np + 4] = 2; memcpy(p + np + 8, &support, 4);
@@ -129,31 +147,37 @@ uint32_t waveOutOpen(void **phwo, uintptr_t id, const unsigned char *fmt, uintpt
     if (!rate) return BADFORMAT;
     device *d = calloc(1, sizeof *d);
     if (!d) return NOMEM;
-    d->rate = rate; d->cap = rate / 10 ? rate / 10 : 1; d->fd = -1;
+    d->rate = rate; d->cap = rate / 10 ? rate / 10 : 1; d->fd = -1;   /* about 100 ms of audio */
     if ((flags & CALLBACK_TYPEMASK) == CALLBACK_FUNCTION && callback) { d->cb = (waveoutproc)callback; d->inst = inst; }
     const char *capture = getenv("DJRUS_AUDIO_CAPTURE");
     if (capture && *capture) d->fd = open(capture, O_WRONLY | O_CREAT | O_APPEND | O_CLOEXEC, 0644);
     pthread_condattr_t ca; pthread_condattr_init(&ca); pthread_condattr_setclock(&ca, CLOCK_MONOTONIC);
     pthread_mutex_init(&d->mu, NULL); pthread_cond_init(&d->cv, &ca); pthread_condattr_destroy(&ca);
-    if (pthread_create(&d->th, NULL, drain, d)) {
+    pthread_attr_t ta; pthread_attr_init(&ta); pthread_attr_setdetachstate(&ta, PTHREAD_CREATE_DETACHED);
+    pthread_t th; int failed = pthread_create(&th, &ta, drain, d);
+    pthread_attr_destroy(&ta);
+    if (failed) {
         if (d->fd >= 0) close(d->fd);
         pthread_mutex_destroy(&d->mu); pthread_cond_destroy(&d->cv); free(d);
         return NOMEM;
     }
+    pthread_mutex_lock(&registry); d->next = devices; devices = d; pthread_mutex_unlock(&registry);
     *phwo = d;
     return NOERROR;
 }
 
-uint32_t waveOutPrepareHeader(device *d, WAVEHDR *h, uint32_t size) {
-    if (!d) return INVALHANDLE;
-    if (!h || size < sizeof *h || (!h->lpData && h->dwBufferLength)) return INVALPARAM;
+uint32_t waveOutPrepareHeader(void *hwo, WAVEHDR *h, uint32_t size) {
+    device *d = lookup(hwo);
+    if (!d) return unlock_registry(INVALHANDLE);
+    if (!h || size < sizeof *h) return unlock_registry(INVALPARAM);
     h->dwFlags |= WHDR_PREPARED;
-    return NOERROR;
+    return unlock_registry(NOERROR);
 }
 
-uint32_t waveOutUnprepareHeader(device *d, WAVEHDR *h, uint32_t size) {
-    if (!d) return INVALHANDLE;
-    if (!h || size < sizeof *h) return INVALPARAM;
+uint32_t waveOutUnprepareHeader(void *hwo, WAVEHDR *h, uint32_t size) {
+    device *d = lookup(hwo);
+    if (!d) return unlock_registry(INVALHANDLE);
+    if (!h || size < sizeof *h) return unlock_registry(INVALPARAM);
     pthread_mutex_lock(&d->mu);
     if (h->dwFlags & WHDR_INQUEUE) {            /* the client is about to free it: forget it first */
         WAVEHDR **pp = &d->head, *prev = NULL;
@@ -164,70 +188,78 @@ uint32_t waveOutUnprepareHeader(device *d, WAVEHDR *h, uint32_t size) {
     }
     h->dwFlags &= ~WHDR_PREPARED;
     pthread_mutex_unlock(&d->mu);
-    return NOERROR;
+    return unlock_registry(NOERROR);
 }
 
-uint32_t waveOutWrite(device *d, WAVEHDR *h, uint32_t size) {
-    if (!d) return INVALHANDLE;
-    if (!h || size < sizeof *h) return INVALPARAM;
-    if (!(h->dwFlags & WHDR_PREPARED)) return UNPREPARED;
+uint32_t waveOutWrite(void *hwo, WAVEHDR *h, uint32_t size) {
+    device *d = lookup(hwo);
+    if (!d) return unlock_registry(INVALHANDLE);
+    if (!h || size < sizeof *h) return unlock_registry(INVALPARAM);
+    if (!(h->dwFlags & WHDR_PREPARED)) return unlock_registry(UNPREPARED);
+    if (h->dwFlags & WHDR_INQUEUE) return unlock_registry(STILLPLAYING);
     pthread_mutex_lock(&d->mu);
-    if (h->dwFlags & WHDR_INQUEUE) { pthread_mutex_unlock(&d->mu); return STILLPLAYING; }
     h->dwFlags = (h->dwFlags & ~WHDR_DONE) | WHDR_INQUEUE;
     h->lpNext = NULL;
     if (d->tail) d->tail->lpNext = h; else d->head = h;
     d->tail = h;
     pthread_cond_signal(&d->cv);
     pthread_mutex_unlock(&d->mu);
-    return NOERROR;
+    return unlock_registry(NOERROR);
 }
 
-static uint32_t set_paused(device *d, int paused) {
-    if (!d) return INVALHANDLE;
+static uint32_t set_paused(void *hwo, int paused) {
+    device *d = lookup(hwo);
+    if (!d) return unlock_registry(INVALHANDLE);
     pthread_mutex_lock(&d->mu); d->paused = paused; pthread_cond_signal(&d->cv); pthread_mutex_unlock(&d->mu);
-    return NOERROR;
+    return unlock_registry(NOERROR);
 }
-uint32_t waveOutPause(device *d) { return set_paused(d, 1); }
-uint32_t waveOutRestart(device *d) { return set_paused(d, 0); }
+uint32_t waveOutPause(void *hwo) { return set_paused(hwo, 1); }
+uint32_t waveOutRestart(void *hwo) { return set_paused(hwo, 0); }
 
-uint32_t waveOutReset(device *d) {
-    if (!d) return INVALHANDLE;
+uint32_t waveOutReset(void *hwo) {
+    device *d = lookup(hwo);
+    if (!d) return unlock_registry(INVALHANDLE);
     pthread_mutex_lock(&d->mu);
     WAVEHDR *list = d->head;
     for (WAVEHDR *h = list; h; h = h->lpNext) h->dwFlags = (h->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
     d->head = d->tail = NULL;
     d->fill = 0; d->credit = 0; d->played = 0; d->paused = 0;
+    waveoutproc cb = d->cb; uintptr_t inst = d->inst;
     pthread_mutex_unlock(&d->mu);
-    if (d->cb) notify(d, list);
-    else for (WAVEHDR *h = list, *next; h; h = next) { next = h->lpNext; h->lpNext = NULL; }
+    unlock_registry(NOERROR);
+    while (cb && list) {                         /* return them to a CALLBACK_FUNCTION client */
+        WAVEHDR *h = list; list = h->lpNext; h->lpNext = NULL;
+        cb(hwo, WOM_DONE, inst, h, 0);
+    }
     return NOERROR;
 }
 
-uint32_t waveOutClose(device *d) {
-    if (!d) return INVALHANDLE;
+uint32_t waveOutClose(void *hwo) {
+    device *d = lookup(hwo), **pp = &devices;
+    if (!d) return unlock_registry(INVALHANDLE);
+    while (*pp != d) pp = &(*pp)->next;
+    *pp = d->next;                              /* the drain thread frees it when it sees quit */
     pthread_mutex_lock(&d->mu); d->quit = 1; pthread_cond_signal(&d->cv); pthread_mutex_unlock(&d->mu);
-    pthread_join(d->th, NULL);
-    if (d->fd >= 0) close(d->fd);
-    pthread_mutex_destroy(&d->mu); pthread_cond_destroy(&d->cv);
-    free(d->buf); free(d);
-    return NOERROR;
+    return unlock_registry(NOERROR);
 }
 
-uint32_t waveOutGetPosition(device *d, uint32_t *mmtime, uint32_t size) {
-    if (!d) return INVALHANDLE;
-    if (!mmtime || size < 8) return INVALPARAM;
+uint32_t waveOutGetPosition(void *hwo, uint32_t *mmtime, uint32_t size) {
+    device *d = lookup(hwo);
+    if (!d) return unlock_registry(INVALHANDLE);
+    if (!mmtime || size < 8) return unlock_registry(INVALPARAM);
     pthread_mutex_lock(&d->mu);
     mmtime[0] = TIME_BYTES; mmtime[1] = d->played;   /* MMTIME: wType, then u.cb */
     pthread_mutex_unlock(&d->mu);
-    return NOERROR;
+    return unlock_registry(NOERROR);
 }
 
-uint32_t waveOutSetVolume(device *d, uint32_t v) {
-    (void)d; pthread_mutex_lock(&volume_mu); volume = v; pthread_mutex_unlock(&volume_mu);
-    return NOERROR;
+/* One volume for the one card; the handle may also be a device id, as in winmm. */
+uint32_t waveOutSetVolume(void *hwo, uint32_t v) {
+    (void)hwo; pthread_mutex_lock(&registry); volume = v;
+    return unlock_registry(NOERROR);
 }
-uint32_t waveOutGetVolume(device *d, uint32_t *v) {
-    (void)d; if (!v) return INVALPARAM;
-    pthread_mutex_lock(&volume_mu); *v = volume; pthread_mutex_unlock(&volume_mu);
-    return NOERROR;
+uint32_t waveOutGetVolume(void *hwo, uint32_t *v) {
+    (void)hwo; if (!v) return INVALPARAM;
+    pthread_mutex_lock(&registry); *v = volume;
+    return unlock_registry(NOERROR);
 }
