@@ -175,7 +175,7 @@ namespace BELNONEX
                 int index=i;
                 var p=new Pad{TimerFontSize=Model.TimerFontSize,TitleFontSize=Model.TitleFontSize,Cue=cue,Number=i+1,Hotkey=cue==null?"":cue.Key,Missing=cue!=null&&!File.Exists(Store.Resolve(cue)),AccessibleName=cue==null?"Пустая кнопка "+(i+1):cue.Title};
                 p.MouseDown+=(s,e)=>{selectedPad=index;p.Focus();};
-                p.MouseClick+=(s,e)=>{if(e.Button!=MouseButtons.Left)return;if((ModifierKeys&Keys.Control)!=0)EditCue(index);else if(p.Corner(e.Location)<0)PauseCue(index);else if(p.Corner(e.Location)>0)ToggleLoop(index);else Trigger(index);};
+                p.MouseClick+=(s,e)=>{if(e.Button!=MouseButtons.Left)return;if((ModifierKeys&Keys.Control)!=0)EditCue(index);else{int corner=p.Corner(e.Location);if(corner<0)PauseCue(index);else if(corner>0)ToggleLoop(index);else Trigger(index);}};
                 p.KeyDown+=(s,e)=>{if(e.KeyCode==Keys.Return){Trigger(index);e.Handled=true;}};p.ContextMenuStrip=PadMenu(index);
                 p.AllowDrop=true;p.DragEnter+=(s,e)=>{if(!live.Checked&&e.Data.GetDataPresent(DataFormats.FileDrop))e.Effect=DragDropEffects.Copy;};
                 p.DragDrop+=(s,e)=>ImportFiles((string[])e.Data.GetData(DataFormats.FileDrop),index);

@@ -26,7 +26,8 @@ namespace BELNONEX
                 if (!entries.TryGetValue(source, out entry)) entries[source] = entry = "audio/" + entries.Count + "-" + Path.GetFileName(source);
                 cue.File = entry;
             }
-            long total = Math.Max(1, entries.Keys.Sum(f => new FileInfo(f).Length)), done = 0;
+            var sizes = entries.Keys.ToDictionary(f => f, f => new FileInfo(f).Length);
+            long total = Math.Max(1, sizes.Values.Sum()), done = 0;
             // The archive is written beside the target and swapped in as Store.Atomic does, so a
             // failed save leaves the previous archive as it was, and a replaced one stays as .bak.
             string tmp = path + ".tmp";
@@ -37,7 +38,7 @@ namespace BELNONEX
                     foreach (var item in entries)
                     {
                         zip.CreateEntryFromFile(item.Key, item.Value, CompressionLevel.Fastest);
-                        done += new FileInfo(item.Key).Length; if (progress != null) progress.Report((int)(done * 99 / total));
+                        done += sizes[item.Key]; if (progress != null) progress.Report((int)(done * 99 / total));
                     }
                     using (var writer = new StreamWriter(zip.CreateEntry("project.json").Open())) writer.Write(Store.Encode(copy));
                 }
