@@ -11,7 +11,7 @@ namespace BELNONEX {
     /// Pumps the message loop while waiting so form timers and output callbacks still run on this
     /// thread.
     /// </summary>
-    static void Wait(int ms) {
+    internal static void Wait(int ms) {
       DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
       do { Application.DoEvents(); System.Threading.Thread.Sleep(10); } while (DateTime.UtcNow < end);
     }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -54,6 +56,18 @@ namespace BELNONEX {
           catch (AggregateException e) { error = e.InnerException; }
           check(error is IOException, "wrong hash accepted");
           check(!Stages().Except(before).Any(), "refused download left its stage behind"); }); });
+      test("Update worker replaces the target only with a go file and an unchanged target", delegate() {
+        string stage = Path.Combine(root, "stage"), target = Path.Combine(root, "target.bin");
+        // The plan's parent is a process that has ended, so the worker does not wait.
+        Func<bool, string, int> run = (go, current) => {
+          UpdateInstaller.CleanupStage(stage); Directory.CreateDirectory(stage); File.WriteAllBytes(Path.Combine(stage, "DjRUS.exe"), exe); File.WriteAllText(target, current);
+          if (go) File.WriteAllText(Path.Combine(stage, "go"), "");
+          int ended; using (var p = Process.Start("true")) { p.WaitForExit(); ended = p.Id; }
+          File.WriteAllText(Path.Combine(stage, "plan.json"), Store.Json.Serialize(new UpdatePlan { Parent = ended, Target = target, OriginalHash = Sha(Encoding.UTF8.GetBytes("старый")).ToLowerInvariant(), NewHash = Sha(exe).ToLowerInvariant() }));
+          return UpdateInstaller.RunWorker(Path.Combine(stage, "plan.json")); };
+        check(run(true, "старый") == 0 && File.ReadAllBytes(target).SequenceEqual(exe), "target not replaced");
+        check(run(false, "старый") == 1 && File.ReadAllText(target) == "старый", "replaced without the go file");
+        check(run(true, "другой") == 1 && File.ReadAllText(target) == "другой", "replaced a target the plan was not made from"); });
     }
   }
 }
