@@ -162,7 +162,7 @@ namespace BELNONEX
         void FillTabs(){rebuilding=true;tabs.SetTabs(Model.Decks.Select(d=>d.Name),Model.Selected);rebuilding=false;BuildGrid();}
         void BuildGrid()
         {
-            gridHost.SuspendLayout();foreach(var old in pads)old.Dispose();pads.Clear();gridHost.Controls.Clear();
+            gridHost.SuspendLayout();foreach(var old in pads){tip.SetToolTip(old,null);old.ContextMenuStrip.Dispose();old.Dispose();}pads.Clear();gridHost.Controls.Clear();
             string query=search.Text.Trim();
             // Cues past Slots are still shown, so no stored cue is ever hidden.
             int visibleCount=Math.Max(Current.Slots,Current.Cues.Count);

@@ -116,7 +116,9 @@ namespace BELNONEX {
         With(wav, new[] { "Оригинал", null }, (form, voices) => {
           Action<int, string> menu = (pad, item) => Field<List<Pad>>(form, "pads")[pad].ContextMenuStrip.Items.Cast<ToolStripItem>().First(x => x.Text == item).PerformClick();
           var cues = form.Model.Decks[0].Cues;
+          var old = Field<List<Pad>>(form, "pads")[1]; var oldMenu = old.ContextMenuStrip;
           menu(0, "Копировать кнопку"); menu(1, "Вставить копию");
+          check(oldMenu.IsDisposed && Field<ToolTip>(form, "tip").GetToolTip(old) == "", "rebuilt grid kept the old pad's menu or tooltip");
           check(cues[1] != null && cues[1].Id != cues[0].Id && Store.Json.Serialize(cues[1]).Replace(cues[1].Id, cues[0].Id) == Store.Json.Serialize(cues[0]), "pasted copy differs");
           menu(1, "Очистить кнопку"); check(cues[1] == null && cues[0] != null, "pad not cleared"); }); });
       test("A pad whose audio copy is gone is marked missing", delegate() {
