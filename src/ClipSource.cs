@@ -1,4 +1,4 @@
-using System; using System.IO; using NAudio.Wave; using NAudio.Wave.SampleProviders;
+using System; using System.IO; using NAudio.Wave;
 namespace BELNONEX
 {
  public sealed class ClipSource : ISampleProvider,IDisposable

@@ -3,19 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.IO.Pipes;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Principal;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using NAudio.Vorbis;
-using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
 namespace BELNONEX{public class Toggle:CheckBox{bool hover;public Toggle(){SetStyle(ControlStyles.UserPaint|ControlStyles.ResizeRedraw|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);Cursor=Cursors.Hand;Font=new Font("Segoe UI",10f);Height=32;}protected override void OnCheckedChanged(EventArgs e){base.OnCheckedChanged(e);Invalidate();}protected override void OnMouseEnter(EventArgs e){hover=true;Invalidate();base.OnMouseEnter(e);}protected override void OnMouseLeave(EventArgs e){hover=false;Invalidate();base.OnMouseLeave(e);}protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.Clear(Parent==null?Look.Background:Parent.BackColor);g.SmoothingMode=SmoothingMode.AntiAlias;bool button=Appearance==Appearance.Button;if(button)Look.Box(g,new RectangleF(1,1,Width-3,Height-3),9,Checked?Look.Dark:hover?Look.Line:Look.Surface,Checked?Color.FromArgb(135,173,151):Look.Line);int left=button?12:2;var box=new RectangleF(left,Height/2-8,16,16);Look.Box(g,box,4,Checked?Look.Accent:Look.Surface,Checked?Look.Accent:Color.FromArgb(157,172,174));if(Checked)Look.Icon(g,"\uE73E",new Rectangle(left,Height/2-8,16,16),Color.White,9);Look.Text(g,Text,Font,new Rectangle(left+24,0,Width-left-27,Height),button&&Checked?Color.White:Look.Ink,TextFormatFlags.EndEllipsis|TextFormatFlags.VerticalCenter);}}
 
 /// <summary>

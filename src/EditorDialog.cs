@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Threading.Tasks; using System.Windows.Forms; using NAudio.Wave;
+using System; using System.Drawing; using System.IO; using System.Threading.Tasks; using System.Windows.Forms; using NAudio.Wave;
 namespace BELNONEX
 {
  public class EditorDialog : Form

@@ -1,17 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using NAudio.Dsp;
-using NAudio.Mixer;
-using NAudio.Vorbis;
-using NAudio.Wave;
-using NW = NAudio.Wave;
-using JS = System.Web.Script.Serialization.JavaScriptSerializer;
 
 namespace BELNONEX
 {

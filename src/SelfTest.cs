@@ -2,17 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
-using System.Drawing.Imaging;
 using System.IO.Compression;
 using System.Windows.Forms;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
 
 namespace BELNONEX
 {

@@ -1,4 +1,4 @@
-using System; using System.Threading; using NAudio.Wave; using NAudio.Wave.SampleProviders;
+using System; using NAudio.Wave; using NAudio.Wave.SampleProviders;
 namespace BELNONEX
 {
  public sealed class Voice:IDisposable
