@@ -72,7 +72,7 @@ namespace BELNONEX
             // deletes afterwards are not added back on the next start.
             Model=LoadInitial();if(Model.DefaultsRevision<1){while(Model.Decks.Count<30)Model.Decks.Add(new Deck{Name="Панель "+(Model.Decks.Count+1)});Model.DefaultsRevision=1;Store.Save(Model);}
             Look.SetTheme(Model.DarkTheme);bg=Look.Background;panel=Look.Surface;
-            BuildUI();Look.Apply(this);FillTabs();RefreshNow();Icon=Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+            BuildUI();Look.Apply(this);FillTabs();RefreshNow();Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             timer.Interval=50;timer.Tick+=(s,e)=>Tick();timer.Start();Shown+=(s,e)=>{if(!Program.IsTest)StartUpdates();};
             // The order matters: an exit during a background project save is refused, and the
             // question is skipped for an update install. A failed save cancels the close so
@@ -659,14 +659,14 @@ namespace BELNONEX
             if(key==(Keys.Z|Keys.Control)){Undo();return true;}
             // The low 16 bits hold the key code and the modifiers sit above them. Ctrl+1 selects
             // deck 0 and Ctrl+9 selects deck 8, if that many decks exist.
-            if((key&Keys.Control)!=0&&((int)key&0xffff)>=(int)Keys.D1&&((int)key&0xffff)<=(int)Keys.D9)
-            {int d=((int)key&0xffff)-(int)Keys.D1;if(d<Model.Decks.Count)tabs.SelectedIndex=d;return true;}
+            if((key&Keys.Control)!=0&&(key&Keys.KeyCode)>=Keys.D1&&(key&Keys.KeyCode)<=Keys.D9)
+            {int d=(key&Keys.KeyCode)-Keys.D1;if(d<Model.Decks.Count)tabs.SelectedIndex=d;return true;}
             // The comparison needs an exact match, so F1 to F12 count only without modifiers. They
             // start pads 0 to 11 of the current deck.
             if(key>=Keys.F1&&key<=Keys.F12){Trigger((int)key-(int)Keys.F1);return true;}
             // KeysConverter turns the key into text, which is compared without case against each
             // cue's stored Key. This is the same comparison EditCue uses to keep keys unique.
-            var name=new System.Windows.Forms.KeysConverter().ConvertToString(key);
+            var name=new KeysConverter().ConvertToString(key);
             for(int d=0;d<Model.Decks.Count;d++)
             {
                 var cues=Model.Decks[d].Cues;int i=cues.FindIndex(c=>c!=null&&c.Key.Length>0&&string.Equals(c.Key,name,StringComparison.OrdinalIgnoreCase));
@@ -716,7 +716,6 @@ namespace BELNONEX
             // Updating is refused while sound plays or the performance lock is on.
             if(live.Checked||voices.Count>0){MessageBox.Show(this,"Обновление можно установить после остановки звука и выхода из режима «Выступление».","Обновление DjRUS");return;}
             updating=true;var release=availableRelease;Form dialog=null;
-            Action close=null;
             try
             {
             dialog=new Form();Look.Apply(dialog);dialog.Text="Обновление DjRUS";dialog.ClientSize=new Size(680,430);dialog.FormBorderStyle=FormBorderStyle.FixedDialog;dialog.MaximizeBox=false;dialog.MinimizeBox=false;dialog.StartPosition=FormStartPosition.CenterParent;
@@ -726,7 +725,7 @@ namespace BELNONEX
             var progress=new ProgressBar{Minimum=0,Maximum=100,Visible=false};progress.SetBounds(28,312,620,8);dialog.Controls.Add(progress);
             string stage=null;bool busy=false,installing=false,abandoned=false;CancellationTokenSource cancel=new CancellationTokenSource();
             var install=ProductUI.Button("Скачать обновление",()=>{},true);install.SetBounds(28,347,360,52);dialog.Controls.Add(install);
-            var later=ProductUI.Button("Позже",close=() => dialog.Close(),false);later.SetBounds(410,347,238,52);dialog.Controls.Add(later);
+            var later=ProductUI.Button("Позже",() => dialog.Close(),false);later.SetBounds(410,347,238,52);dialog.Controls.Add(later);
             install.Click+=async (s,e) =>
             {
                 if(busy)return;busy=true;install.Enabled=false;
