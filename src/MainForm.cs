@@ -663,7 +663,7 @@ namespace BELNONEX
             {int d=(key&Keys.KeyCode)-Keys.D1;if(d<Model.Decks.Count)tabs.SelectedIndex=d;return true;}
             // The comparison needs an exact match, so F1 to F12 count only without modifiers. They
             // start pads 0 to 11 of the current deck.
-            if(key>=Keys.F1&&key<=Keys.F12){Trigger((int)key-(int)Keys.F1);return true;}
+            if(key>=Keys.F1&&key<=Keys.F12){Trigger(key-Keys.F1);return true;}
             // KeysConverter turns the key into text, which is compared without case against each
             // cue's stored Key. This is the same comparison EditCue uses to keep keys unique.
             var name=new KeysConverter().ConvertToString(key);
